@@ -5,6 +5,7 @@ namespace DnsServerSentinel.Core.Enums
     /// </summary>
     public enum DnsRecordType : ushort
     {
+        Unknown = 0,
         A = 1,
         NS = 2,
         CNAME = 5,
@@ -14,6 +15,7 @@ namespace DnsServerSentinel.Core.Enums
         TXT = 16,
         AAAA = 28,
         SRV = 33,
+        OPT = 41,
         NAPTR = 35,   // ← Necessário para ENUM
         DS = 43,      // ← Suporte a DNSSEC
         RRSIG = 46,   // ← Suporte a DNSSEC

@@ -222,8 +222,8 @@ namespace DnsServerSentinel.Core.Resolvers
 
         private static bool IsNameInZone(string normalizedName, string zoneName)
         {
-            // The root zone contains every non-blank name.
-            if (zoneName.Trim() == ".")
+            // The root zone contains every non-blank name. BuildIndexedZone normalises "." to "".
+            if (zoneName.Length == 0)
             {
                 return !string.IsNullOrWhiteSpace(normalizedName);
             }
