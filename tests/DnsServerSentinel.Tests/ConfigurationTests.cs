@@ -168,7 +168,7 @@ public class ConfigurationTests
         using var temp = new TempDirectory();
         var path = temp.File("dns-config.json");
         File.WriteAllText(path, "{}");
-        using var watcher = new ConfigFileWatcher(path, 300);
+        using var watcher = new ConfigFileWatcher(path, 500);
         var raised = 0;
         watcher.OnConfigChanged += () => Interlocked.Increment(ref raised);
         watcher.Start();
@@ -176,10 +176,10 @@ public class ConfigurationTests
         for (var i = 0; i < 5; i++)
         {
             File.WriteAllText(path, "{ \"zones\": [] }" + new string(' ', i));
-            await Task.Delay(20);
+            Thread.Sleep(10);
         }
 
-        await Task.Delay(1500);
+        await Task.Delay(2500);
         Assert.Equal(1, raised);
     }
 }

@@ -23,11 +23,11 @@ internal static class DnsPacketUtility
     {
         if (packet == null || packet.Length < 4)
         {
-            return DnsResponseCode.FormError;
+            return DnsResponseCode.FormatError;
         }
 
         // RCODE is the low four bits of the second flags byte. A header too short to hold it is
-        // reported as FormError.
+        // reported as FormatError.
         return (DnsResponseCode)(packet[3] & 0x0F);
     }
 
@@ -161,7 +161,7 @@ internal static class DnsPacketUtility
     {
         // Without EDNS, the classic 512-byte UDP limit applies. An advertised EDNS size below 512
         // still allows 512.
-        var limit = request.HasEdns ? Math.Max(512, request.UdpPayloadSize) : 512;
+        var limit = request.HasEdns ? Math.Max(512, (int)request.UdpPayloadSize) : 512;
         return responseBytes.Length > limit;
     }
 
@@ -214,7 +214,7 @@ internal static class DnsPacketUtility
             var dataLength = reader.ReadUInt16();
 
             // OPT reuses the TTL field for extended flags, so it must not take part in TTL math.
-            if (type != (ushort)DnsRecordType.Opt)
+            if (type != (ushort)DnsRecordType.OPT)
             {
                 // TTLs above int.MaxValue are clamped, so the cast cannot go negative.
                 minimumTtl = Math.Min(minimumTtl, ttl > int.MaxValue ? int.MaxValue : (int)ttl);
@@ -244,7 +244,7 @@ internal static class DnsPacketUtility
             var ttl = reader.ReadUInt32();
             var dataLength = reader.ReadUInt16();
 
-            if (type != (ushort)DnsRecordType.Opt)
+            if (type != (ushort)DnsRecordType.OPT)
             {
                 // A record whose TTL is at or below the elapsed time gets 0. TTL 300 with 45
                 // seconds elapsed gives 255.

@@ -227,7 +227,7 @@ public class DnsResponseCache
 
     private static string BuildKey(DnsQuestion question)
     {
-        // Example key: "example.com|A|Internet". The name is normalized, so differently cased
+        // Example key: "example.com|A|IN". The name is normalized, so differently cased
         // names share one entry.
         return DnsNameHelper.Normalize(question.Name) + "|" + question.Type + "|" + question.Class;
     }

@@ -194,7 +194,7 @@ public class ForwardingDnsQueryProcessor
         var question = request.Questions[0];
         // The fallback is only for class IN queries of type A or AAAA. Each fallback answer has a
         // fixed TTL of 60 seconds.
-        if (question.Class != DnsQueryClass.Internet)
+        if (question.Class != DnsQueryClass.IN)
         {
             return null;
         }
@@ -207,7 +207,7 @@ public class ForwardingDnsQueryProcessor
                 _options.GlobalFallbackAAddress,
                 60);
         }
-        else if (question.Type == DnsRecordType.Aaaa && _options.GlobalFallbackAaaaEnabled)
+        else if (question.Type == DnsRecordType.AAAA && _options.GlobalFallbackAaaaEnabled)
         {
             answer = _responseBuilder.CreateAaaaAnswer(
                 DnsNameHelper.Normalize(question.Name),

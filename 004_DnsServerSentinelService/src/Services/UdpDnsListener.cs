@@ -514,7 +514,7 @@ public class UdpDnsListener : IDisposable
             return "TRUNCATED";
         }
 
-        if (responseCode == DnsResponseCode.NxDomain)
+        if (responseCode == DnsResponseCode.NameError)
         {
             return "NXDOMAIN";
         }
