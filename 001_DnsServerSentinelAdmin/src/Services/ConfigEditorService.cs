@@ -139,9 +139,9 @@ public class ConfigEditorService
         settings.IgnoredDomains = SplitList(forwarding.IgnoredDomainsText);
         settings.UpstreamTcpFallback = forwarding.UpstreamTcpFallback;
         settings.GlobalFallbackAEnabled = forwarding.GlobalFallbackAEnabled;
-        settings.GlobalFallbackAAddress = forwarding.GlobalFallbackAAddress?.Trim() ?? string.Empty;
+        settings.GlobalFallbackAAddress = forwarding.GlobalFallbackAAddress;
         settings.GlobalFallbackAaaaEnabled = forwarding.GlobalFallbackAaaaEnabled;
-        settings.GlobalFallbackAaaaAddress = forwarding.GlobalFallbackAaaaAddress?.Trim() ?? string.Empty;
+        settings.GlobalFallbackAaaaAddress = forwarding.GlobalFallbackAaaaAddress;
         _configManager.Save(configFilePath, config);
     }
 
