@@ -53,9 +53,11 @@ namespace DnsServerSentinel.Admin
             if (_isLoading)
                 return;
 
-            // The combo already holds the new type here, so the value is read with the new type's
-            // field layout. The fields on screen still show the old type's layout.
-            ConfigureValueFields(BuildValueFromFields());
+            // The combo already holds the new type here, while the fields on screen still show the
+            // old type's layout, so the value is read with the old type. No old selection means
+            // the fields were laid out as A.
+            var shownType = e.RemovedItems.Count > 0 ? e.RemovedItems[0]?.ToString() : null;
+            ConfigureValueFields(BuildValueFromFields(shownType ?? "A"));
             UpdateTypeDescription();
         }
 
@@ -207,9 +209,9 @@ namespace DnsServerSentinel.Admin
         /// Fields are trimmed one by one and joined with single spaces, but the result is not
         /// trimmed. An MX with an empty Exchange gives "10 ".
         /// </summary>
-        private string BuildValueFromFields()
+        private string BuildValueFromFields(string? fieldsType = null)
         {
-            var type = (TypeCombo.SelectedItem?.ToString() ?? "A").ToUpperInvariant();
+            var type = (fieldsType ?? TypeCombo.SelectedItem?.ToString() ?? "A").ToUpperInvariant();
             if (type == "MX")
                 return Field1Text.Text.Trim() + " " + Field2Text.Text.Trim();
             if (type == "SRV")

@@ -217,7 +217,10 @@ public partial class ZoneNameServersWindow : Window
         if (string.IsNullOrWhiteSpace(trimmed))
             return fallback;
 
-        if (!string.IsNullOrWhiteSpace(_zoneName) && trimmed.EndsWith("." + _zoneName, StringComparison.OrdinalIgnoreCase))
+        // Only a single label is shown relative to the zone: ComposeHostName saves a dotted
+        // remainder such as "ns1.dns" as an absolute name, so the full name is kept instead.
+        if (!string.IsNullOrWhiteSpace(_zoneName) && trimmed.EndsWith("." + _zoneName, StringComparison.OrdinalIgnoreCase)
+            && !trimmed.Substring(0, trimmed.Length - _zoneName.Length - 1).Contains('.'))
             return trimmed.Substring(0, trimmed.Length - _zoneName.Length - 1);
 
         return trimmed;

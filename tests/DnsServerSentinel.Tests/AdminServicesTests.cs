@@ -118,6 +118,7 @@ public class AdminServicesTests
 
         Assert.Equal("At least one upstream DNS server is required when forwarding is enabled.", forwarding.Message);
         Assert.Equal("MX record value must use the format '<preference> <exchange>'.", zones.Message);
+        Assert.Equal("Value must be a valid IPv4 address.", new EditableDnsRecord { Type = "A", Value = "10.1" }[nameof(EditableDnsRecord.Value)]);
         Assert.Equal(before, File.ReadAllText(path));
     }
 

@@ -35,6 +35,7 @@ public class DnsRecordValidatorTests
     [InlineData("-a", DnsRecordType.A, "192.0.2.1", 60, "Record name labels cannot start or end with '-'.")]
     [InlineData("www", DnsRecordType.A, "300.1.1.1", 60, "Invalid IP address.")]
     [InlineData("www", DnsRecordType.A, "2001:db8::1", 60, "The IP address is not a valid IPv4 address.")]
+    [InlineData("www", DnsRecordType.A, "10.1", 60, "The IP address is not a valid IPv4 address.")]
     [InlineData("www", DnsRecordType.AAAA, "192.0.2.1", 60, "The IP address is not a valid IPv6 address.")]
     [InlineData("www", DnsRecordType.CNAME, "bad_host", 60, "Host name contains invalid characters. Use letters, numbers, dashes, and dots.")]
     [InlineData("www", DnsRecordType.MX, "mail.example.com", 60, "MX record value must use the format '<preference> <exchange>'.")]

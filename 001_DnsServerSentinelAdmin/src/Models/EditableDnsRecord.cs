@@ -229,8 +229,10 @@ public class EditableDnsRecord : INotifyPropertyChanged, IDataErrorInfo
 
     private static string ValidateIp(string value, AddressFamily addressFamily, string label)
     {
-        // The family check makes A reject an IPv6 literal and AAAA reject an IPv4 one.
+        // The family check makes A reject an IPv6 literal and AAAA reject an IPv4 one. IPv4 also
+        // needs all four parts, since TryParse reads "10.1" or "167772161" as 10.0.0.1.
         return IPAddress.TryParse(value, out var address) && address.AddressFamily == addressFamily
+            && (addressFamily != AddressFamily.InterNetwork || value.Split('.').Length == 4)
             ? string.Empty
             : $"Value must be a valid {label} address.";
     }

@@ -874,8 +874,9 @@ namespace DnsServerSentinel.Admin.ViewModels
                 EnsureConfigDirectory();
                 EnsureInitialConfigFile();
                 // Cleared before reading, so zones from a previously selected file never mix with
-                // the new one. If Load throws, the list stays empty.
+                // the new one. If Load throws, the list stays empty and no zone stays selected.
                 Zones.Clear();
+                SelectedZone = null;
 
                 var config = _configEditorService.Load(ConfigFilePath);
                 BindIp = string.IsNullOrWhiteSpace(config.ServerSettings?.BindIp) ? "0.0.0.0" : config.ServerSettings.BindIp.Trim();
@@ -1032,19 +1033,27 @@ namespace DnsServerSentinel.Admin.ViewModels
                 return;
             }
 
-            ConfigFilePath = dialog.FileName;
-            EnsureConfigDirectory();
-
-            // An existing file is left untouched, which is why OverwritePrompt is off. A new file
-            // gets the default endpoint and the zones currently in memory, and LoadRecords then
-            // reads it back.
-            if (!File.Exists(ConfigFilePath))
+            try
             {
-                _configEditorService.SaveConfiguration(ConfigFilePath, "0.0.0.0", 53, Zones);
-            }
+                ConfigFilePath = dialog.FileName;
+                EnsureConfigDirectory();
 
-            LoadRecords();
-            StatusMessage = "Portable configuration ready";
+                // An existing file is left untouched, which is why OverwritePrompt is off. A new
+                // file gets the default endpoint and the zones currently in memory, and
+                // LoadRecords then reads it back.
+                if (!File.Exists(ConfigFilePath))
+                {
+                    _configEditorService.SaveConfiguration(ConfigFilePath, "0.0.0.0", 53, Zones);
+                }
+
+                LoadRecords();
+                StatusMessage = "Portable configuration ready";
+            }
+            catch (System.Exception ex)
+            {
+                StatusMessage = "Portable configuration failed";
+                _dialogService.ShowError(ex.Message, "Create portable configuration error");
+            }
         }
 
         private void LaunchPortable()

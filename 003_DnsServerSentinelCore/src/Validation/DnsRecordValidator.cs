@@ -201,8 +201,8 @@ public static class DnsRecordValidator
         }
 
         // TryParse accepts both families, so the byte length is what separates them: 4 bytes for
-        // IPv4, 16 for IPv6.
-        if (address.GetAddressBytes().Length != 4)
+        // IPv4, 16 for IPv6. It also reads "10.1" as 10.0.0.1, so all four parts must be written.
+        if (address.GetAddressBytes().Length != 4 || ipAddress.Split('.').Length != 4)
         {
             throw new InvalidOperationException("The IP address is not a valid IPv4 address.");
         }
