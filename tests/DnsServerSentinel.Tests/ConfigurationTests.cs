@@ -146,6 +146,7 @@ public class ConfigurationTests
             "www.example.com CNAME example.com",
             "mail.example.com MX 10 mx.example.com"
         }, records);
+        Assert.Equal(records, ConfigMapper.ToCoreRecords(ConfigMapper.FromCoreRecords(zone.Records)).Select(x => $"{x.Name} {x.Type} {x.Value}"));
     }
 
     [Theory]

@@ -92,7 +92,8 @@ public static class ConfigMapper
 
     /// <summary>
     /// Every record goes into one zone named "default" with no SOA or name servers. A null or empty
-    /// input still yields that single empty zone.
+    /// input still yields that single empty zone. Core names are absolute, so names and targets get
+    /// a trailing dot and ToCoreZones does not expand them against "default".
     /// </summary>
     public static DnsServerConfig FromCoreRecords(IEnumerable<DnsRecord> records)
     {
@@ -110,9 +111,9 @@ public static class ConfigMapper
 
                 zone.Records.Add(new DnsRecordConfig
                 {
-                    Name = record.Name,
+                    Name = ToAbsoluteName(record.Name),
                     Type = record.Type.ToString(),
-                    Value = record.Value,
+                    Value = ToAbsoluteNames(record.Type, record.Value),
                     Ttl = record.Ttl
                 });
             }
@@ -120,6 +121,38 @@ public static class ConfigMapper
 
         config.Zones.Add(zone);
         return config;
+    }
+
+    /// <summary>
+    /// The names inside a value sit at fixed places: the whole value (NS, PTR, CNAME), the first
+    /// token (NSEC), the first two (SOA), the second (MX), the fourth (SRV), the eighth (RRSIG)
+    /// or the last (NAPTR, whose quoted fields may hold spaces).
+    /// </summary>
+    private static string ToAbsoluteNames(DnsRecordType recordType, string value)
+    {
+        var parts = (value ?? string.Empty).Split(' ');
+        var nameIndexes = recordType switch
+        {
+            DnsRecordType.NS or DnsRecordType.PTR or DnsRecordType.CNAME or DnsRecordType.NSEC => new[] { 0 },
+            DnsRecordType.SOA => new[] { 0, 1 },
+            DnsRecordType.MX => new[] { 1 },
+            DnsRecordType.SRV => new[] { 3 },
+            DnsRecordType.RRSIG => new[] { 7 },
+            DnsRecordType.NAPTR => new[] { parts.Length - 1 },
+            _ => Array.Empty<int>()
+        };
+
+        foreach (var index in nameIndexes.Where(x => x < parts.Length))
+        {
+            parts[index] = ToAbsoluteName(parts[index]);
+        }
+
+        return string.Join(" ", parts);
+    }
+
+    private static string ToAbsoluteName(string name)
+    {
+        return string.IsNullOrWhiteSpace(name) || name.EndsWith(".", StringComparison.Ordinal) ? name : name + ".";
     }
 
     private static DnsRecordType ParseRecordType(string type)
