@@ -21,7 +21,9 @@ public class DnsRecordValidatorTests
     [InlineData("zone", DnsRecordType.SOA, "ns1.example.com admin.example.com 1 3600 600 86400 60")]
     [InlineData("zone", DnsRecordType.CAA, "0 issue \"ca.example.net\"")]
     [InlineData("zone", DnsRecordType.NAPTR, "100 10 \"u\" \"E2U+sip\" \"!^.*$!sip:a@example.com!\" .")]
+    [InlineData("zone", DnsRecordType.NAPTR, "100 10 \"S\" \"SIP+D2U\" \"\" _sip._udp.example.com")]
     [InlineData("zone", DnsRecordType.NSEC, "next.example.com A 46")]
+    [InlineData("zone", DnsRecordType.NSEC, "_sip._udp.example.com SRV")]
     public void Valid_records_pass(string name, DnsRecordType type, string value)
     {
         DnsRecordValidator.Validate(new DnsRecord { Name = name, Type = type, Value = value });

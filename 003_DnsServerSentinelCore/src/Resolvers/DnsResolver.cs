@@ -470,7 +470,8 @@ namespace DnsServerSentinel.Core.Resolvers
 
         private DnsResolveResult ResolveDomainTargetRecords(List<DnsRecord> records, DnsRecordType recordType, Func<string, string, int, DnsAnswer> answerFactory)
         {
-            return ResolveRawRecords(records, recordType, answerFactory);
+            // The target is normalized, as the ANY and CNAME paths do.
+            return ResolveRawRecords(records, recordType, (name, target, ttl) => answerFactory(name, DnsNameHelper.Normalize(target), ttl));
         }
 
         private DnsResolveResult ResolveRawRecords(List<DnsRecord> records, DnsRecordType recordType, Func<string, string, int, DnsAnswer> answerFactory)

@@ -87,9 +87,9 @@ public static class DnsRecordValidator
                 break;
             case DnsRecordType.NSEC:
                 // Type names after the next domain name are parsed, so an unknown mnemonic fails
-                // here too.
+                // here too. The next name is another owner name, so owner-name rules apply.
                 ParseNsecValue(record.Value, out var nextDomainName, out _);
-                ValidateHostName(nextDomainName);
+                ValidateOwnerName(nextDomainName);
                 break;
             case DnsRecordType.NAPTR:
                 ValidateNaptr(record.Value);
@@ -495,11 +495,12 @@ public static class DnsRecordValidator
     public static void ValidateNaptr(string value)
     {
         ParseNaptrValue(value, out _, out _, out _, out _, out _, out var replacement);
-        // A single "." is accepted as the replacement without host-name checks, since it would
-        // fail ValidateHostName.
+        // A single "." is accepted as the replacement without name checks, since it would fail
+        // them. Other replacements usually name a service such as _sip._udp, so owner-name rules
+        // apply.
         if (replacement != ".")
         {
-            ValidateHostName(replacement);
+            ValidateOwnerName(replacement);
         }
     }
 
@@ -545,8 +546,8 @@ public static class DnsRecordValidator
 
     /// <summary>
     /// Splits on whitespace outside double quotes; the quote characters are dropped, and an empty
-    /// pair "" adds no token. Because this is an iterator, the unclosed-quote error is thrown only
-    /// when enumeration reaches the end.
+    /// pair "" adds an empty token. Because this is an iterator, the unclosed-quote error is thrown
+    /// only when enumeration reaches the end.
     /// </summary>
     private static IEnumerable<string> SplitTokens(string value)
     {
@@ -557,21 +558,24 @@ public static class DnsRecordValidator
 
         var token = new StringBuilder();
         var inQuotes = false;
+        var quoted = false;
         for (var i = 0; i < value.Length; i++)
         {
             var ch = value[i];
             if (ch == '"')
             {
                 inQuotes = !inQuotes;
+                quoted = true;
                 continue;
             }
 
             if (char.IsWhiteSpace(ch) && !inQuotes)
             {
-                if (token.Length > 0)
+                if (token.Length > 0 || quoted)
                 {
                     yield return token.ToString();
                     token.Clear();
+                    quoted = false;
                 }
 
                 continue;
@@ -585,7 +589,7 @@ public static class DnsRecordValidator
             throw new InvalidOperationException("Quoted DNS record value is not closed.");
         }
 
-        if (token.Length > 0)
+        if (token.Length > 0 || quoted)
         {
             yield return token.ToString();
         }
