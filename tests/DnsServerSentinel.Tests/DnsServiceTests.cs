@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using DnsServerSentinel.Configuration.Models;
 using DnsServerSentinel.Configuration.Services;
 using DnsServerSentinel.Core.Enums;
@@ -100,6 +102,24 @@ public class DnsServiceTests
 
         Assert.Equal(expected, response.ResponseCode);
         Assert.Empty(response.Answers);
+    }
+
+    [Fact]
+    public async Task Tcp_upstream_that_times_out_is_marked_failed_and_the_next_one_answers()
+    {
+        await using var upstream = await ServiceInstance.StartAsync(Config("upstream.test", ("www", "A", "192.0.2.80")));
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var config = Config("front.test");
+        config.ServerSettings.AllowForwarding = true;
+        config.ServerSettings.ForwardTimeoutMs = 500;
+        config.ServerSettings.UpstreamServers = new List<string> { "127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port, "127.0.0.1:" + upstream.Port };
+        await using var front = await ServiceInstance.StartAsync(config);
+
+        var response = await front.AskTcpAsync(DnsWire.Query("www.upstream.test", DnsRecordType.A));
+        silent.Stop();
+
+        Assert.Equal("192.0.2.80", Assert.Single(response.Answers).Address);
     }
 
     [Fact]

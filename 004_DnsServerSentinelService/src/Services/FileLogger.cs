@@ -93,23 +93,34 @@ public class FileLogger : IDisposable
                     continue;
                 }
 
-                var path = GetLogFilePath();
-                // The path holds the local date, so a new file opens at midnight.
-                // FileShare.ReadWrite lets the log be read while it is open.
-                if (!string.Equals(path, currentPath, StringComparison.OrdinalIgnoreCase))
+                try
                 {
-                    writer?.Dispose();
-                    Directory.CreateDirectory(_options.LogDirectoryPath);
-                    writer = new StreamWriter(
-                        new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite),
-                        System.Text.Encoding.UTF8)
+                    var path = GetLogFilePath();
+                    // The path holds the local date, so a new file opens at midnight.
+                    // FileShare.ReadWrite lets the log be read while it is open.
+                    if (!string.Equals(path, currentPath, StringComparison.OrdinalIgnoreCase))
                     {
-                        AutoFlush = true
-                    };
-                    currentPath = path;
-                }
+                        writer?.Dispose();
+                        Directory.CreateDirectory(_options.LogDirectoryPath);
+                        writer = new StreamWriter(
+                            new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite),
+                            System.Text.Encoding.UTF8)
+                        {
+                            AutoFlush = true
+                        };
+                        currentPath = path;
+                    }
 
-                writer?.WriteLine(line);
+                    writer?.WriteLine(line);
+                }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+                {
+                    // The line is lost, but the writer keeps going: the next line opens the file
+                    // again, so logging resumes once the folder or file can be written.
+                    writer?.Dispose();
+                    writer = null;
+                    currentPath = string.Empty;
+                }
             }
         }
         catch

@@ -60,6 +60,8 @@ public class TcpDnsListener : IDisposable
         }
 
         _logger.Info($"TCP listener started on {bindAddress}:{port}.");
+        // Local copy: Dispose clears the field while the loop may still go round once more.
+        var tcpListener = _tcpListener;
 
         try
         {
@@ -80,11 +82,11 @@ public class TcpDnsListener : IDisposable
 
                 try
                 {
-                    tcpClient = await _tcpListener.AcceptTcpClientAsync(cancellationToken);
+                    tcpClient = await tcpListener.AcceptTcpClientAsync(cancellationToken);
 
-                    _ = Task.Run(
-                        () => ProcessClientWithReleaseAsync(tcpClient, cancellationToken),
-                        cancellationToken);
+                    // Not tied to the token: a client accepted just before cancellation still runs
+                    // its handler, which disposes it and gives its slot back.
+                    _ = Task.Run(() => ProcessClientWithReleaseAsync(tcpClient, cancellationToken));
                 }
                 catch
                 {
@@ -99,7 +101,8 @@ public class TcpDnsListener : IDisposable
         {
             _logger.Info("TCP listener cancellation requested.");
         }
-        catch (ObjectDisposedException)
+        // Once Dispose has cleared the field, the stopped listener refuses the next accept.
+        catch (Exception exception) when (exception is ObjectDisposedException || (exception is InvalidOperationException && _tcpListener is null))
         {
             _logger.Info("TCP listener disposed.");
         }

@@ -150,7 +150,9 @@ public class UpstreamDnsForwarder
 
                     return responseBytes;
                 }
-                catch (Exception exception) when (exception is not OperationCanceledException)
+                // Only the caller's cancellation ends the loop; the TCP timeout's own cancellation
+                // is a failed upstream like any other.
+                catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {
                     MarkFailure(upstream);
                     _statistics.IncrementForwardFailures();
@@ -288,9 +290,10 @@ public class UpstreamDnsForwarder
         var port = 53;
         var separatorIndex = value.LastIndexOf(':');
 
-        // A single colon only: strings with several colons (bare IPv6) are parsed whole with port
-        // 53. An unparsable port leaves the text intact, which then fails IP parsing.
-        if (separatorIndex > 0 && value.IndexOf(':') == separatorIndex)
+        // A single colon, or one after "]": other strings with several colons (bare IPv6) are
+        // parsed whole with port 53. An unparsable port leaves the text intact, which then fails
+        // IP parsing.
+        if (separatorIndex > 0 && (value.IndexOf(':') == separatorIndex || value[separatorIndex - 1] == ']'))
         {
             var portText = value[(separatorIndex + 1)..];
 
@@ -374,14 +377,18 @@ public class UpstreamDnsForwarder
         var key = BuildKey(upstream);
         var state = _upstreamStates.GetOrAdd(key, _ => new UpstreamState());
 
-        state.LastSuccessUtc = DateTimeOffset.UtcNow;
-        state.CooldownUntilUtc = DateTimeOffset.MinValue;
-        state.ConsecutiveFailures = 0;
-        // Exponential moving average weighting the new sample 20%; for example average 50 and
-        // sample 100 give 60. Samples are floored at 1 ms so zero never means "untested".
-        state.AverageLatencyMs = state.AverageLatencyMs <= 0
-            ? Math.Max(1, latencyMs)
-            : (state.AverageLatencyMs * 0.8) + (Math.Max(1, latencyMs) * 0.2);
+        // Concurrent forwards share the state, so each update is made whole under its lock.
+        lock (state)
+        {
+            state.LastSuccessUtc = DateTimeOffset.UtcNow;
+            state.CooldownUntilUtc = DateTimeOffset.MinValue;
+            state.ConsecutiveFailures = 0;
+            // Exponential moving average weighting the new sample 20%; for example average 50 and
+            // sample 100 give 60. Samples are floored at 1 ms so zero never means "untested".
+            state.AverageLatencyMs = state.AverageLatencyMs <= 0
+                ? Math.Max(1, latencyMs)
+                : (state.AverageLatencyMs * 0.8) + (Math.Max(1, latencyMs) * 0.2);
+        }
     }
 
     private void MarkFailure(IPEndPoint upstream)
@@ -389,12 +396,15 @@ public class UpstreamDnsForwarder
         var key = BuildKey(upstream);
         var state = _upstreamStates.GetOrAdd(key, _ => new UpstreamState());
 
-        state.ConsecutiveFailures++;
-        state.LastFailureUtc = DateTimeOffset.UtcNow;
+        lock (state)
+        {
+            state.ConsecutiveFailures++;
+            state.LastFailureUtc = DateTimeOffset.UtcNow;
 
-        // Cooldown: 5s * fallos, máximo 60s
-        var cooldownSeconds = Math.Min(60, 5 * state.ConsecutiveFailures);
-        state.CooldownUntilUtc = DateTimeOffset.UtcNow.AddSeconds(cooldownSeconds);
+            // Cooldown: 5s * fallos, máximo 60s
+            var cooldownSeconds = Math.Min(60, 5 * state.ConsecutiveFailures);
+            state.CooldownUntilUtc = DateTimeOffset.UtcNow.AddSeconds(cooldownSeconds);
+        }
     }
 
     private bool IsInCooldown(IPEndPoint upstream)
