@@ -142,7 +142,7 @@ public class DnsResponseCache
         _entries[key] = newEntry;
         _evictionQueue.Enqueue(new CacheQueueItem(key, version));
         // Replaced and expired keys leave stale items behind that eviction below capacity never
-        // reaches, so once they outnumber the entries the queue keeps only its current items.
+        // reaches, so once the queue holds twice the maximum it keeps only its current items.
         if (_evictionQueue.Count > 2 * maxEntries)
         {
             for (var count = _evictionQueue.Count; count > 0 && _evictionQueue.TryDequeue(out var item); count--)
